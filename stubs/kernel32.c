@@ -65,23 +65,24 @@ int CreateProcessW(const uint16_t *app16, uint16_t *cmd16, void *pa, void *ta, i
     if (pipe2(fds, O_CLOEXEC) != 0) { err = errno; goto done; }
     pid_t child = fork();
     if (child == 0) {
-        pid_t grandchild = fork();
-        if (grandchild == 0) {
+        /* The program alone writes to the pipe: its pid, then errno only if it can't start. */
+        if (fork() == 0) {
+            pid_t self = getpid();
             int null = open("/dev/null", O_RDWR);
+            write(fds[1], &self, sizeof self);
             setpgid(0, 0);
             if (null < 0 || (cwd && chdir(cwd) != 0) || dup2(null, 0) < 0 || dup2(null, 1) < 0 || dup2(null, 2) < 0) err = errno;
             else { execv(app, argv); err = errno; }
             write(fds[1], &err, sizeof err);
             _exit(127);
         }
-        write(fds[1], &grandchild, sizeof grandchild);
-        _exit(grandchild < 0);
+        _exit(0);
     }
     close(fds[1]);
     if (child < 0) err = errno;
     else {
         waitpid(child, &status, 0);
-        if (read(fds[0], &pid, sizeof pid) != sizeof pid || pid < 0) err = ECHILD;
+        if (read(fds[0], &pid, sizeof pid) != sizeof pid) err = ECHILD;
         else if (read(fds[0], &err, sizeof err) != sizeof err) err = 0;
     }
     close(fds[0]);
