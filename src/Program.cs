@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Windows.Devices.Midi2;
 
 // LaserLivePorts - creates 1-4 nonpersistent Windows MIDI Services loopback ports,
@@ -152,10 +153,10 @@ static class Program
     }
 
     /// <summary>
-    /// Double quotes are stripped so that each name stays a single argument on the holder's command
-    /// line.
+    /// Each double quote and the backslashes before it are escaped, and trailing backslashes are
+    /// doubled, so that each name reaches the holder unchanged as a single argument.
     /// </summary>
-    static string Quote(string s) => "\"" + s.Replace("\"", "") + "\"";
+    static string Quote(string s) => "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
 
     static bool HolderRunning()
     {
@@ -225,7 +226,7 @@ static class Program
         {
             var deadline = DateTime.UtcNow.AddSeconds(3);
             while (Alive(st.pid) && DateTime.UtcNow < deadline) Thread.Sleep(50);
-            if (Alive(st.pid)) { try { using var p = Process.GetProcessById(st.pid); p.Kill(); } catch { } }
+            if (Alive(st.pid)) { try { using var p = Process.GetProcessById(st.pid); p.Kill(); p.WaitForExit(3000); } catch { } }
         }
         // State is read again after the stop. A holder that stopped cleanly has already deleted
         // the file. A killed holder's file now names a dead pid, so its ports are removed.

@@ -32,8 +32,9 @@ static char *utf8(const uint16_t *s)
     return out;
 }
 
-/* Splits a command line in place: double quotes group and are dropped, and blanks outside them
-   separate. The first argument, the quoted exe, is replaced by app. */
+/* Splits a command line in place as Windows programs do: double quotes group and are dropped,
+   blanks outside them separate, and backslashes before a quote are halved, an odd one making the
+   quote literal. The first argument, the quoted exe, is replaced by app. */
 static char **split(char *line, char *app)
 {
     char **argv = calloc(strlen(line) / 2 + 2, sizeof *argv), *o = line, *p = line;
@@ -42,8 +43,12 @@ static char **split(char *line, char *app)
         while (*p == ' ' || *p == '\t') p++;
         if (!*p) break;
         argv[argc++] = o;
-        for (int quoted = 0; *p && (quoted || (*p != ' ' && *p != '\t')); p++)
-            if (*p == '"') quoted = !quoted; else *o++ = *p;
+        for (int quoted = 0; *p && (quoted || (*p != ' ' && *p != '\t')); p++) {
+            size_t n = strspn(p, "\\");
+            if (p[n] != '"') { if (!n) *o++ = *p; else { memmove(o, p, n); o += n; p += n - 1; } continue; }
+            memset(o, '\\', n / 2); o += n / 2; p += n;
+            if (n % 2) *o++ = '"'; else quoted = !quoted;
+        }
         int more = *p != 0;
         *o++ = 0;
         p += more;
