@@ -45,7 +45,7 @@ static char **split(char *line, char *app)
         argv[argc++] = o;
         for (int quoted = 0; *p && (quoted || (*p != ' ' && *p != '\t')); p++) {
             size_t n = strspn(p, "\\");
-            if (p[n] != '"') { if (!n) *o++ = *p; else { memmove(o, p, n); o += n; p += n - 1; } continue; }
+            if (p[n] != '"') { *o++ = *p; continue; }
             memset(o, '\\', n / 2); o += n / 2; p += n;
             if (n % 2) *o++ = '"'; else quoted = !quoted;
         }
