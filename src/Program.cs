@@ -57,8 +57,7 @@ static class Program
         string verb = args.Length > 0 ? args[0] : "";
         if (verb == "--probe")
         {
-            // The cast gives both anonymous types a common type for the conditional.
-            Say(pr == null ? new { ok = true } : (object)new { ok = false, error = pr });
+            Say(pr == null ? new { ok = true } : new { ok = false, error = pr });
             return pr == null ? 0 : 1;
         }
         // --stop runs even when the probe failed, and the failed removals are ignored.
@@ -70,9 +69,9 @@ static class Program
         // is rejected.
         for (int i = 1; i < args.Length; i++) names.Add(args[i].Trim());
         if (verb != "--keep" && verb != "--hold") { Say(new { ok = false, error = "use --keep NAME..., --stop or --probe" }); return 2; }
-        if (names.Count is < 1 || names.Count > 4) { Say(new { ok = false, error = "give 1 to 4 port names" }); return 2; }
+        if (names.Count < 1 || names.Count > 4) { Say(new { ok = false, error = "give 1 to 4 port names" }); return 2; }
         foreach (var n in names)
-            if (n.Length is 0 || n.Length > MaxNameLength)
+            if (n.Length == 0 || n.Length > MaxNameLength)
             { Say(new { ok = false, error = $"port names must be 1-{MaxNameLength} characters: \"{n}\"" }); return 2; }
 
         return verb == "--keep" ? Keep(names) : Hold(names);
@@ -324,7 +323,7 @@ static class Program
     {
         // Only lowercased letters and digits are kept, so "Main Out 1" becomes
         // "laserlive-mainout1". "Main-Out-1" maps to the same ID.
-        string baseId = "laserlive-" + new string(name.ToLowerInvariant().ToCharArray().Where(char.IsLetterOrDigit).ToArray());
+        string baseId = "laserlive-" + new string(name.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
         // First try the stable ID, then one with a random suffix if that fails.
         foreach (var candidate in new[] { baseId, baseId + "-" + Guid.NewGuid().ToString("N")[..8] })
         {
