@@ -6,7 +6,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using global::WinRT;
-using T1 = Windows.Foundation.TypedEventHandler<Windows.Devices.Midi2.IMidiEndpointConnectionSource, object>;
+using ConnectionEventHandler = Windows.Foundation.TypedEventHandler<Windows.Devices.Midi2.IMidiEndpointConnectionSource, object>;
 
 namespace Windows.Devices.Midi2
 {
@@ -15,8 +15,8 @@ namespace Windows.Devices.Midi2
     [Guid("71c387a9-10ee-4b25-af40-ecff6c8cea83")]
     public interface IMidiEndpointConnectionSource
     {
-        event T1 EndpointDeviceDisconnected;
-        event T1 EndpointDeviceReconnected;
+        event ConnectionEventHandler EndpointDeviceDisconnected;
+        event ConnectionEventHandler EndpointDeviceReconnected;
     }
 }
 
@@ -40,7 +40,7 @@ namespace ABI.Windows.Devices.Midi2
         }
 
         /// <summary>The handlers that native code added, by token, per managed object and event.</summary>
-        static readonly ConditionalWeakTable<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, EventRegistrationTokenTable<T1>> _disconnectedTokens = new(), _reconnectedTokens = new();
+        static readonly ConditionalWeakTable<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, EventRegistrationTokenTable<ConnectionEventHandler>> _disconnectedTokens = new(), _reconnectedTokens = new();
 
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]
         static int Do_Abi_add_EndpointDeviceDisconnected_0(global::System.IntPtr thisPtr, global::System.IntPtr handler, EventRegistrationToken* token) => Add(thisPtr, handler, token, _disconnectedTokens, (o, h) => o.EndpointDeviceDisconnected += h);
@@ -51,7 +51,7 @@ namespace ABI.Windows.Devices.Midi2
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvStdcall) })]
         static int Do_Abi_remove_EndpointDeviceReconnected_3(global::System.IntPtr thisPtr, EventRegistrationToken token) => Remove(thisPtr, token, _reconnectedTokens, (o, h) => o.EndpointDeviceReconnected -= h);
 
-        static int Add(global::System.IntPtr thisPtr, global::System.IntPtr handler, EventRegistrationToken* token, ConditionalWeakTable<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, EventRegistrationTokenTable<T1>> tokens, global::System.Action<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, T1> add)
+        static int Add(global::System.IntPtr thisPtr, global::System.IntPtr handler, EventRegistrationToken* token, ConditionalWeakTable<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, EventRegistrationTokenTable<ConnectionEventHandler>> tokens, global::System.Action<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, ConnectionEventHandler> add)
         {
             *token = default;
             try
@@ -65,7 +65,7 @@ namespace ABI.Windows.Devices.Midi2
             catch (global::System.Exception ex) { return ex.HResult; }
         }
 
-        static int Remove(global::System.IntPtr thisPtr, EventRegistrationToken token, ConditionalWeakTable<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, EventRegistrationTokenTable<T1>> tokens, global::System.Action<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, T1> remove)
+        static int Remove(global::System.IntPtr thisPtr, EventRegistrationToken token, ConditionalWeakTable<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, EventRegistrationTokenTable<ConnectionEventHandler>> tokens, global::System.Action<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, ConnectionEventHandler> remove)
         {
             try
             {
@@ -81,19 +81,19 @@ namespace ABI.Windows.Devices.Midi2
 namespace WinRT
 {
     /// <summary>The event source for TypedEventHandler&lt;IMidiEndpointConnectionSource, object&gt; events.</summary>
-    internal sealed unsafe class _EventSource_global__Windows_Foundation_TypedEventHandler_global__Windows_Devices_Midi2_IMidiEndpointConnectionSource__object_ : global::ABI.WinRT.Interop.EventSource<T1>
+    internal sealed unsafe class _EventSource_global__Windows_Foundation_TypedEventHandler_global__Windows_Devices_Midi2_IMidiEndpointConnectionSource__object_ : global::ABI.WinRT.Interop.EventSource<ConnectionEventHandler>
     {
         internal _EventSource_global__Windows_Foundation_TypedEventHandler_global__Windows_Devices_Midi2_IMidiEndpointConnectionSource__object_(IObjectReference objectReference, delegate* unmanaged[Stdcall]<global::System.IntPtr, global::System.IntPtr, EventRegistrationToken*, int> addHandler, delegate* unmanaged[Stdcall]<global::System.IntPtr, EventRegistrationToken, int> removeHandler, int index)
             : base(objectReference, addHandler, removeHandler, index) { }
 
-        protected override ObjectReferenceValue CreateMarshaler(T1 handler) => global::ABI.Windows.Foundation.TypedEventHandler<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, object>.CreateMarshaler2(handler);
+        protected override ObjectReferenceValue CreateMarshaler(ConnectionEventHandler handler) => global::ABI.Windows.Foundation.TypedEventHandler<global::Windows.Devices.Midi2.IMidiEndpointConnectionSource, object>.CreateMarshaler2(handler);
 
-        protected override global::ABI.WinRT.Interop.EventSourceState<T1> CreateEventSourceState() => new EventState(ObjectReference.ThisPtr, Index);
+        protected override global::ABI.WinRT.Interop.EventSourceState<ConnectionEventHandler> CreateEventSourceState() => new EventState(ObjectReference.ThisPtr, Index);
 
         /// <summary>Its one handler, registered with the native object, invokes every handler subscribed here.</summary>
-        sealed class EventState(global::System.IntPtr obj, int index) : global::ABI.WinRT.Interop.EventSourceState<T1>(obj, index)
+        sealed class EventState(global::System.IntPtr obj, int index) : global::ABI.WinRT.Interop.EventSourceState<ConnectionEventHandler>(obj, index)
         {
-            protected override T1 GetEventInvoke() => (sender, args) => TargetDelegate?.Invoke(sender, args);
+            protected override ConnectionEventHandler GetEventInvoke() => (sender, args) => TargetDelegate?.Invoke(sender, args);
         }
     }
 }
